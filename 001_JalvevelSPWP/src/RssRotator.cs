@@ -179,17 +179,17 @@ namespace Jalvevel.SP.WP
             uiPnlMainContainer.CssClass = "rssrotatorcontainer";
             uiPnlMainContainer.Controls.Add(uiXmlDataSource);
             uiPnlMainContainer.Controls.Add(uiRptDisplay);
+            uiXmlDataSource.ID = "uiXmlDataSource";
+            uiRptDisplay.DataSourceID = uiXmlDataSource.ID;
             this.Controls.Add(uiPnlMainContainer);
 
         }
 
         private void DatabindControls()
         {
-            uiXmlDataSource.ID = "uiXmlDataSource";
             uiXmlDataSource.XPath = string.Format("rss/channel/item[position()<={0}]", NoToShow);
             uiXmlDataSource.DataFile = RssFeedUrl;
             _RssXMLDocument = uiXmlDataSource.GetXmlDocument();
-            uiRptDisplay.DataSourceID = uiXmlDataSource.ID;
             uiRptDisplay.ItemDataBound += uiRptDisplay_ItemDataBound;
             uiRptDisplay.ItemTemplate = new RepeaterItemTemplate("");
             uiRptDisplay.DataBind();

@@ -19,6 +19,7 @@ using System.Xml.Xsl;
 using System.Collections.Generic;
 using System.Web;
 using Jalvevel.SP.WP.Toolparts;
+using WebPart = Microsoft.SharePoint.WebPartPages.WebPart;
 
 namespace Jalvevel.SP.WP
 {
