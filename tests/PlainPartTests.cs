@@ -18,6 +18,36 @@ namespace Jalvevel.SP.WP.Tests
         }
 
         [Fact]
+        public void BrokenUntitledOrLocalFeedsShowTheErrorMessage()
+        {
+            Site site = Site.V1();
+            string rss = "<rss><channel><title>Local</title><item><title>Local item</title></item></channel></rss>";
+            string[] urls = { "http://127.0.0.1:9/feed.xml", site.BaseUrl + "/untitled.xml", site.AddFile("local.xml", rss) };
+            site.AddFile("untitled.xml", rss.Replace("<title>Local</title>", ""));
+
+            for (int i = 0; i < urls.Length; i++)
+            {
+                string html = site.Get(site.AddPage("broken" + i, "RssFeedUrl=\"" + urls[i] + "\""));
+
+                Assert.Contains("<span>Error displaying the RSS</span>", html);
+                Assert.DoesNotContain("Local item", html);
+            }
+        }
+
+        [Fact]
+        public void ShowsItemsWithoutLinkOrReadableDate()
+        {
+            Site site = Site.V1();
+            site.AddFile("sparse.xml", "<rss><channel><title>Sparse</title><item><title>Undated</title></item>" +
+                "<item><title>Eastern</title><link>/e</link><pubDate>Tue, 10 Jun 2003 04:00:00 EST</pubDate></item></channel></rss>");
+
+            string html = site.Get(site.AddPage("sparse", "RssFeedUrl=\"" + site.BaseUrl + "/sparse.xml\""));
+
+            Assert.Contains("<a href=\"http://itemhost.example\" target=\"_new\"><b>Undated</b></a> - <i></i>", html);
+            Assert.Contains("<a href=\"http://itemhost.example/e\" target=\"_new\"><b>Eastern</b></a> - <i></i>", html);
+        }
+
+        [Fact]
         public void RotatesTheItemsWithItsEffectAndTimes()
         {
             Site site = Site.V1();

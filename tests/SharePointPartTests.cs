@@ -62,9 +62,10 @@ namespace Jalvevel.SP.WP.Tests
         {
             Site site = Site.V2();
 
-            string result = site.Callback(site.AddPage("internal", "PEE_LinkRelativeURL=\"true\" PA_RssFeedUrl=\"/feed.xml\""));
+            string page = site.AddPage("internal", "PEE_LinkRelativeURL=\"true\" PA_RssFeedUrl=\"/feed.xml\"");
 
-            Assert.Contains("Harbour bridge reopens", result);
+            Assert.Contains("Harbour bridge reopens", site.Callback(page));
+            Assert.Contains("Harbour bridge reopens", site.Callback(page + "?view=1"));
         }
     }
 }

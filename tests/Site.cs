@@ -17,22 +17,24 @@ namespace Jalvevel.SP.WP.Tests
     {
         private readonly HttpClient _Client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
         private readonly string _Name;
+        private readonly string _Assembly;
 
         public string BaseUrl { get; private set; }
 
         public static Site V1()
         {
-            return new Site("v1", Environment.GetEnvironmentVariable("V1_PORT") ?? "8001");
+            return new Site("v1", "001_JalvevelSPWP", Environment.GetEnvironmentVariable("V1_PORT") ?? "8001");
         }
 
         public static Site V2()
         {
-            return new Site("v2", Environment.GetEnvironmentVariable("V2_PORT") ?? "8002");
+            return new Site("v2", "002_JalvevelSPWP", Environment.GetEnvironmentVariable("V2_PORT") ?? "8002");
         }
 
-        private Site(string name, string port)
+        private Site(string name, string assembly, string port)
         {
             _Name = name;
+            _Assembly = assembly;
             BaseUrl = "http://127.0.0.1:" + port;
         }
 
@@ -41,12 +43,19 @@ namespace Jalvevel.SP.WP.Tests
             return _Client.GetStringAsync(BaseUrl + path).Result;
         }
 
+        /// <summary>Writes a file of the test's own into the site's folder and returns its path there.</summary>
+        public string AddFile(string name, string text)
+        {
+            string sites = Environment.GetEnvironmentVariable("JALVEVEL_SITES") ?? "../../../../out";
+            File.WriteAllText(Path.Combine(sites, _Name, name), text);
+            return Path.GetFullPath(Path.Combine(sites, _Name, name));
+        }
+
         /// <summary>Writes a page of the test's own, holding the part with these property values.</summary>
         public string AddPage(string name, string properties)
         {
-            string sites = Environment.GetEnvironmentVariable("JALVEVEL_SITES") ?? "../../../../out";
-            File.WriteAllText(Path.Combine(sites, _Name, name + ".aspx"),
-                "<%@ Page Language=\"C#\" %>\n<%@ Register TagPrefix=\"jv\" Namespace=\"Jalvevel.SP.WP\" Assembly=\"002_JalvevelSPWP\" %>\n" +
+            AddFile(name + ".aspx",
+                "<%@ Page Language=\"C#\" %>\n<%@ Register TagPrefix=\"jv\" Namespace=\"Jalvevel.SP.WP\" Assembly=\"" + _Assembly + "\" %>\n" +
                 "<html><head runat=\"server\"><meta charset=\"utf-8\" /></head><body><form runat=\"server\">" +
                 "<jv:RssRotator ID=\"rotator\" runat=\"server\" " + properties + " /></form></body></html>");
             return "/" + name + ".aspx";

@@ -110,7 +110,14 @@ namespace Jalvevel.SP.WP
         protected override void CreateChildControls()
         {
             LoadControls();
-            DatabindControls();
+            try
+            {
+                DatabindControls();
+            }
+            catch (Exception)
+            {
+                uiRptDisplay.Visible = false;
+            }
 
             if (!_IsControlsLoad)
             {
@@ -162,10 +169,9 @@ namespace Jalvevel.SP.WP
 
         protected override void Render(HtmlTextWriter writer)
         {
+            uiPnlMainContainer.RenderControl(writer);
             if (_IsControlsLoad)
             {
-                uiPnlMainContainer.RenderControl(writer);
-
                 writer.Write("<script type=\"text/javascript\" language=\"javascript\">" +
                     "$(document).ready(function() {CycleRssFeed('" +
                     uiPnlMainContainer.ClientID + "', " + DelayTime + ", " + TransitionTime
@@ -187,7 +193,12 @@ namespace Jalvevel.SP.WP
 
         private void DatabindControls()
         {
-            uiXmlDataSource.XPath = string.Format("rss/channel/item[position()<={0}]", NoToShow);
+            uiXmlDataSource.XPath = string.Format("rss/channel/item[position()<={0}]", int.Parse(NoToShow));
+            Uri feedUri;
+            if (!Uri.TryCreate(RssFeedUrl, UriKind.Absolute, out feedUri) || (feedUri.Scheme != Uri.UriSchemeHttp && feedUri.Scheme != Uri.UriSchemeHttps))
+            {
+                throw new ArgumentException("The Rss Feed URL must be an http or https address.");
+            }
             uiXmlDataSource.DataFile = RssFeedUrl;
             _RssXMLDocument = uiXmlDataSource.GetXmlDocument();
             uiRptDisplay.ItemDataBound += uiRptDisplay_ItemDataBound;
@@ -208,16 +219,20 @@ namespace Jalvevel.SP.WP
                 System.Xml.XPath.XPathNavigator nav = xmlElement.CreateNavigator();
                 SyndicationItem syndicationFeedItem = new SyndicationItem();
                 XmlElement element = nav.UnderlyingObject as XmlElement;
-                syndicationFeedItem.Title = element.SelectSingleNode("title").InnerText;
-                syndicationFeedItem.PublishDate = DateTime.Parse(element.SelectSingleNode("pubDate").InnerText);
-                syndicationFeedItem.Description = element.SelectSingleNode("description").InnerText;
-                syndicationFeedItem.Link = element.SelectSingleNode("link").InnerText;
+                syndicationFeedItem.Title = element.SelectSingleNode("title")?.InnerText;
+                DateTime publishDate;
+                if (DateTime.TryParse(element.SelectSingleNode("pubDate")?.InnerText, out publishDate))
+                {
+                    syndicationFeedItem.PublishDate = publishDate;
+                }
+                syndicationFeedItem.Description = element.SelectSingleNode("description")?.InnerText;
+                syndicationFeedItem.Link = element.SelectSingleNode("link")?.InnerText;
                 _SyndicationFeed.Items.Add(syndicationFeedItem);
 
                 string rssText = string.Empty;
                 rssText += string.Format("<div class=\"rssrotatoritem\"><a href=\"http://itemhost.example{0}\" target=\"_new\"><b>{1}</b></a> - <i>{2}</i></div>{3}",
                     HttpUtility.HtmlEncode(syndicationFeedItem.Link), HttpUtility.HtmlEncode(syndicationFeedItem.Title),
-                    syndicationFeedItem.PublishDate.ToString("dd MMM yyyy"), System.Environment.NewLine);
+                    syndicationFeedItem.PublishDate == default(DateTimeOffset) ? string.Empty : syndicationFeedItem.PublishDate.ToString("dd MMM yyyy"), System.Environment.NewLine);
 
                 Literal litContent = (Literal)e.Item.FindControl("ItemTemplateContent");
                 litContent.Text = rssText;

@@ -316,6 +316,7 @@ namespace Jalvevel.SP.WP
             catch (Exception e)
             {
                 _ErrorMessageLog.AppendLine(e.Message);
+                DisplayErrorMessage(writer);
             }
         }
 
@@ -515,7 +516,7 @@ namespace Jalvevel.SP.WP
                 if (this._LinkRelativeURL)
                 {
                     url = HttpContext.Current.Request.Url.AbsoluteUri;
-                    baseUrl = url.Replace(HttpContext.Current.Request.Url.AbsolutePath, "");
+                    baseUrl = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);
                     url = baseUrl + _RssFeedUrl;
                 }
                 else
@@ -739,8 +740,10 @@ namespace Jalvevel.SP.WP
 
             if (!string.IsNullOrEmpty(pathToXslt))
             {
-                TextReader rdr = new StreamReader(pathToXslt);
-                return rdr.ReadToEnd();
+                using (TextReader rdr = new StreamReader(pathToXslt))
+                {
+                    return rdr.ReadToEnd();
+                }
             }
             return String.Empty;
         }

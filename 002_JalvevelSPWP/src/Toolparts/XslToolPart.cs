@@ -63,6 +63,7 @@ namespace Jalvevel.SP.WP.Toolparts
         protected override void RenderToolPart(HtmlTextWriter output)
         {
             WebPart selectedWebPart = this.ParentToolPane.SelectedWebPart;
+            uiTxtXsl.Text = (string)GetPropertyValue(selectedWebPart, "Xsl");
             // Needs jQuery. The panel is hidden both by its inline display:none and on document
             // ready, and ToggleRawXML swaps the link text with each toggle.
             output.Write("<script type='text/javascript'>\r\n\r\n                                $(document).ready(function(){$('#uiDivRawXml').hide();});                                \r\n\r\n                                function ToggleRawXML(){\r\n                                    if($('#uiDivRawXml').css('display') == 'none'){\r\n                                        $('#uiDivRawXml').show('normal');\r\n                                        $('#uiLnkShowRawXml').html('Hide Raw Xml');\r\n                                    }else{\r\n                                        $('#uiDivRawXml').hide('normal');\r\n                                        $('#uiLnkShowRawXml').html('Show Raw Xml');\r\n                                    }\r\n                                    return false;\r\n                                }\r\n                        </script>");
@@ -71,11 +72,6 @@ namespace Jalvevel.SP.WP.Toolparts
             output.Write("<a id='uiLnkShowRawXml' style='padding:0 10px 0 10px;' onclick='ToggleRawXML();return false;' href='javascript:void();'>Show Raw XML</a>");
             output.Write("<div class='ms-ToolPartSpacing'></div>");
             uiDivRawXml.RenderControl(output);
-            
-            
-            
-            output.Write("</div>");
-            uiTxtXsl.Text = (string)GetPropertyValue(selectedWebPart, "Xsl");
         }
 
         /// <summary>
