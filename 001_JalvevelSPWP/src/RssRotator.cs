@@ -175,7 +175,7 @@ namespace Jalvevel.SP.WP
                 writer.Write("<script type=\"text/javascript\" language=\"javascript\">" +
                     "$(document).ready(function() {CycleRssFeed('" +
                     uiPnlMainContainer.ClientID + "', " + DelayTime + ", " + TransitionTime
-                    + ", " + TransitionSpeed + ",'" + ParseEfect(_Effect) + "');});</script>");
+                    + ", " + TransitionSpeed + ",'" + ParseEffect(_Effect) + "');});</script>");
             }
         }
 
@@ -257,7 +257,7 @@ namespace Jalvevel.SP.WP
         }
 
 
-        private string ParseEfect(EffectOptions effect)
+        private string ParseEffect(EffectOptions effect)
         {
             switch (effect)
             {

@@ -435,7 +435,7 @@ namespace Jalvevel.SP.WP
             _TransitionTimeMsec = _TransitionTime * 1000;
             _TransitionSpeedMsec = _TransitionSpeed * 1000;
 
-            return "WCCycleRssFeed('" + uiPnlRotatorContainer.ClientID + "', " + _DelayTimeMsec.ToString() + ", " + _TransitionTimeMsec.ToString() + ", " + _TransitionSpeedMsec.ToString() + ", '" + ParseEfect(_Effect) + "');";
+            return "WCCycleRssFeed('" + uiPnlRotatorContainer.ClientID + "', " + _DelayTimeMsec.ToString() + ", " + _TransitionTimeMsec.ToString() + ", " + _TransitionSpeedMsec.ToString() + ", '" + ParseEffect(_Effect) + "');";
         }
 
         private void DisplayErrorMessage(HtmlTextWriter writer)
@@ -565,7 +565,7 @@ namespace Jalvevel.SP.WP
         /// </summary>
         /// <param name="effect">The effect.</param>
         /// <returns></returns>
-        private string ParseEfect(EffectOptions effect)
+        private string ParseEffect(EffectOptions effect)
         {
             switch (effect)
             {

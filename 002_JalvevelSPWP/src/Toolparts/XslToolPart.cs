@@ -35,7 +35,7 @@ namespace Jalvevel.SP.WP.Toolparts
             Title = "Custom Xsl";
             #region Master Components
             
-            this.Init += new System.EventHandler(this.ToolPart1_Init);
+            this.Init += new System.EventHandler(this.XslToolPart_Init);
             #endregion
         }
         /// <summary>
@@ -166,7 +166,7 @@ namespace Jalvevel.SP.WP.Toolparts
             }
         }
         
-        private void ToolPart1_Init(object sender, System.EventArgs e)
+        private void XslToolPart_Init(object sender, System.EventArgs e)
         {
         }
     }
