@@ -229,8 +229,7 @@ namespace Jalvevel.SP.WP
                 syndicationFeedItem.Link = element.SelectSingleNode("link")?.InnerText;
                 _SyndicationFeed.Items.Add(syndicationFeedItem);
 
-                string rssText = string.Empty;
-                rssText += string.Format("<div class=\"rssrotatoritem\"><a href=\"http://itemhost.example{0}\" target=\"_new\"><b>{1}</b></a> - <i>{2}</i></div>{3}",
+                string rssText = string.Format("<div class=\"rssrotatoritem\"><a href=\"http://itemhost.example{0}\" target=\"_new\"><b>{1}</b></a> - <i>{2}</i></div>{3}",
                     HttpUtility.HtmlEncode(syndicationFeedItem.Link), HttpUtility.HtmlEncode(syndicationFeedItem.Title),
                     syndicationFeedItem.PublishDate == default(DateTimeOffset) ? string.Empty : syndicationFeedItem.PublishDate.ToString("dd MMM yyyy"), System.Environment.NewLine);
 

@@ -515,7 +515,6 @@ namespace Jalvevel.SP.WP
                 string baseUrl;
                 if (this._LinkRelativeURL)
                 {
-                    url = HttpContext.Current.Request.Url.AbsoluteUri;
                     baseUrl = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);
                     url = baseUrl + _RssFeedUrl;
                 }

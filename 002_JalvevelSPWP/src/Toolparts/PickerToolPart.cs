@@ -263,8 +263,6 @@ namespace Jalvevel.SP.WP.Toolparts
         /// </summary>
         protected override void RenderToolPart(HtmlTextWriter output)
         {
-            int index = 0;
-            WebPart selectedWebPart = this.ParentToolPane.SelectedWebPart;
             if (Items.Count > 0)
             {
                 output.Write("<script type='text/javascript'>");
@@ -301,7 +299,6 @@ namespace Jalvevel.SP.WP.Toolparts
                     output.Write("('uiTxtRssInternal'); return false;\" value=\"...\"/>");
                     output.Write("</nobr></div>");
                     output.Write("</td></tr>");
-                    index++;
                 }
                 #endregion
 
@@ -317,7 +314,6 @@ namespace Jalvevel.SP.WP.Toolparts
         public override void ApplyChanges()
         {
             WebPart webPart = ParentToolPane.SelectedWebPart;
-            int index = 0;
             #region foreach WebPart
             if (Items.Count > 0)
             {
@@ -335,7 +331,6 @@ namespace Jalvevel.SP.WP.Toolparts
                         SetPropertyValue(webPart, item.PropertyName, Page.Request.Form["uiTxtRssExternal"]);
                         SetPropertyValue(webPart, "PEE_LinkRelativeURL", false);
                     }
-                    index++;
                 }
             }
             #endregion

@@ -137,9 +137,7 @@ namespace Jalvevel.SP.WP.Toolparts
         private string GetRawXml()
         {
             WebPart selectedWebPart = this.ParentToolPane.SelectedWebPart;
-            string xml = (string)GetPropertyValue(selectedWebPart, "Xml");
-
-            return xml;
+            return (string)GetPropertyValue(selectedWebPart, "Xml");
             
         }
 
